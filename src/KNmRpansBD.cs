@@ -121,9 +121,14 @@ namespace KNmRpansBD
             }
             catch (CommunicationException ex)
 			{
-                // There is one reconnect and one retry. An exception raised by the retry is not
-                // caught here and reaches the caller as an unconverted .NET exception.
+                // There is one reconnect. The delta is sent again only when the first attempt cannot
+                // have reached the server (the channel had already faulted, or the server could not
+                // be reached); after any other failure it may have been applied, so the caller is
+                // told instead. An exception raised by the retry is not caught here and reaches the
+                // caller as an unconverted .NET exception.
                 InicializaServer();
+                if (!(ex is CommunicationObjectFaultedException || ex is EndpointNotFoundException))
+                    throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
                 ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 				if (ret == null)
 					return System.DBNull.Value;
@@ -132,11 +137,9 @@ namespace KNmRpansBD
             }
 			catch (TimeoutException ex)
             {
+                // After a timeout the delta may have been applied, so it is not sent again.
                 InicializaServer();
-                ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-				if (ret == null)
-					return System.DBNull.Value;
-				return ret ;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
 			}
             catch (Exception ex)
             {
@@ -584,10 +587,13 @@ namespace KNmRpansBD
             }
 			catch (CommunicationException e)
 			{
-                // There is one reconnect and one retry with the same input, which means the SQL
-                // can run twice if the first attempt reached the server before the connection
-                // dropped. A failure on the retry is not converted.
+                // There is one reconnect. The SQL is sent again, with the same input, only when the
+                // first attempt cannot have reached the server (the channel had already faulted, or
+                // the server could not be reached); after any other failure it may have run, so the
+                // caller is told instead. A failure on the retry is not converted.
                 InicializaServer();
+                if (!(e is CommunicationObjectFaultedException || e is EndpointNotFoundException))
+                    throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
 				object[] dataIn1;
 				object[] dataOut1;
 				int ret1;
@@ -598,14 +604,9 @@ namespace KNmRpansBD
 			}
             catch (TimeoutException e)
 			{
+                // After a timeout the SQL may have run, so it is not sent again.
                 InicializaServer();
-				object[] dataIn2;
-				object[] dataOut2;
-				int ret2;
-				dataIn2 = (object[])pDataIN;
-				ret2 = com.EjecutarSQL(dataIn2, out dataOut2, out pStError);
-				pDataOUT = dataOut2;
-				return ret2;
+                throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
 			}
 			catch (Exception ex)
             {

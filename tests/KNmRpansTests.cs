@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -192,7 +193,23 @@ namespace KNmRpansBD.Tests
             server.AS_GetRecords("RECON", -1, out recs, 0, "", ref par, ref owner);
             Assert.Equal(0, recs);
             Restart(Password);
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => server.BuscarFechaServidor()).Message);
             Assert.Empty(Sql("SELECT * FROM RECON"));
+            // A write whose connection drops after it reached the server is not sent again.
+            Sql("CREATE TABLE N (X INTEGER)");
+            Sql("INSERT INTO N WITH RECURSIVE C(X) AS (SELECT 1 UNION ALL SELECT X + 1 FROM C WHERE X < 500) SELECT X FROM C");
+            Sql("CREATE TRIGGER LENTO AFTER INSERT ON RECON BEGIN SELECT count(*) FROM N A, N B, N C; END");
+            var drop = new Thread(() => { Thread.Sleep(300); Restart(Password); });
+            drop.Start();
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => Sql("INSERT INTO RECON VALUES (1)")).Message);
+            drop.Join();
+            Assert.Single(Sql("SELECT * FROM RECON"));
+            drop = new Thread(() => { Thread.Sleep(300); Restart(Password); });
+            drop.Start();
+            int errors;
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => server.AS_ApplyUpdates("RECON", new object[] { new object[] { 2 } }, 0, out errors, ref owner)).Message);
+            drop.Join();
+            Assert.Equal(2, Sql("SELECT * FROM RECON").Length);
             Restart("otra");
             Assert.Equal("Usuario o clave incorrectos", Assert.Throws<COMException>(() => Sql("SELECT 1")).Message);
         }
