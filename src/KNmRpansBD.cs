@@ -77,10 +77,11 @@ namespace KNmRpansBD
         
         /// <summary>
         /// The values are only stored and handed to the service wrapper. The previous channel is
-        /// not closed here.
+        /// closed first, or aborted when faulted, as Dispose does.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
+            Dispose();
             g_valueA = valueA;
             g_valueB = valueB;
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmRpansWCF>(valueA, valueB).Channel;
