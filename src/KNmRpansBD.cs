@@ -92,7 +92,7 @@ namespace KNmRpansBD
 
         }
 
-		#region IAppsServer Members
+		#region IAppServer Members
 		
         /// <summary>
         /// In every method, FaultException has to be caught before CommunicationException because
