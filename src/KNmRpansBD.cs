@@ -103,7 +103,6 @@ namespace KNmRpansBD
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             object result;
-			object ret;
 
             try
             {
@@ -130,11 +129,11 @@ namespace KNmRpansBD
                 InicializaServer();
                 if (!(ex is CommunicationObjectFaultedException || ex is EndpointNotFoundException))
                     throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
-                ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-				if (ret == null)
+                result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+				if (result == null)
 					return System.DBNull.Value;
 				
-				return ret ;
+				return result;
             }
 			catch (TimeoutException ex)
             {
@@ -151,7 +150,6 @@ namespace KNmRpansBD
         public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
         {
             object result;
-			object ret;
             if (CommandText == null)
                 CommandText = "";
 
@@ -187,18 +185,18 @@ namespace KNmRpansBD
 			catch (CommunicationException e)
 			{
                 InicializaServer();
-                ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref par, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref par, ref OwnerData);
                 Params = "";
 
-                return ret;
+                return result;
             }
 			catch (TimeoutException e)
 			{
                 InicializaServer();
-                ret = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref par, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref par, ref OwnerData);
                 Params = "";
 
-                return ret;
+                return result;
             }
             catch (Exception ex)
             {
@@ -519,8 +517,7 @@ namespace KNmRpansBD
             try
             {
                 object[] dataIn = (object[])pDataIN;
-                int ret = com.GenerarRMT(dataIn);
-                return ret;
+                return com.GenerarRMT(dataIn);
             }
             catch (FaultException ex)
             {
@@ -595,13 +592,10 @@ namespace KNmRpansBD
                 InicializaServer();
                 if (!(e is CommunicationObjectFaultedException || e is EndpointNotFoundException))
                     throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
-				object[] dataIn1;
-				object[] dataOut1;
-				int ret1;
-				dataIn1 = (object[])pDataIN;
-				ret1 = com.EjecutarSQL(dataIn1, out dataOut1, out pStError);
-				pDataOUT = dataOut1;
-				return ret1;
+				dataIn = (object[])pDataIN;
+				ret = com.EjecutarSQL(dataIn, out dataOut, out pStError);
+				pDataOUT = dataOut;
+				return ret;
 			}
             catch (TimeoutException e)
 			{
